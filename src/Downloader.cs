@@ -101,6 +101,21 @@ private int _lastProgressPercentage;
 
 #endregion
 
+#region Properties
+
+/// <summary>
+/// Locked by the property setters and DownloadFile
+/// </summary>
+protected object SyncLock
+{
+    get
+    {
+        return _syncLock;
+    }
+}
+
+#endregion
+
 #region Constructors
 protected Downloader(Uri url, string downloadLocation, CultureInfo culture)
 {
