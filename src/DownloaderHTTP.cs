@@ -124,7 +124,7 @@ namespace SyteVia.Common.FileDownloader
 					{
 						response.Close();
 						_retries++;
-						InitDownload(data);
+						return InitDownload(data);
 					}
 				}
 
@@ -132,7 +132,7 @@ namespace SyteVia.Common.FileDownloader
 				if (filename == String.Empty)
 				{
 					filename = Path.GetFileName(request.Address.ToString());
-					UrlHelper.Decode(filename);
+					filename = UrlHelper.Decode(filename);
 
 					// If not a valid filename so far, see if it's available in the http headers section 
 					if (!IOUtility.IsValidFileName(filename))
