@@ -692,6 +692,12 @@ protected virtual bool InitDownload(object data)
 
         //raise the completed event
         RaiseDownloaderCompleted(string.Empty, e.Cancel, ex, false, state);
+
+        if (autoResetEvent != null)
+        {
+            autoResetEvent.Set();
+        }
+
         return false;
     }
 

@@ -71,6 +71,12 @@ namespace SyteVia.Common.FileDownloader
 				if (base.Canceled)
 				{
 					RaiseDownloaderCompleted("", true, null, false, completionArgs);
+
+					if (block != null)
+					{
+						block.Set();
+					}
+
 					return false;
 				}
 
@@ -133,10 +139,15 @@ namespace SyteVia.Common.FileDownloader
 			catch (Exception error)
 			{
 				RaiseDownloaderCompleted("", false, error, false, completionArgs);
+
+				if (block != null)
+				{
+					block.Set();
+				}
+
 				return false;
 			}
 
-			// Error and cancel paths return before this, so they never signal the waiting caller.
 			if (block != null)
 			{
 				block.Set();

@@ -90,6 +90,12 @@ namespace SyteVia.Common.FileDownloader
 				if (base.Canceled)
 				{
 					RaiseDownloaderCompleted("", true, null, false, completionArgs);
+
+					if (block != null)
+					{
+						block.Set();
+					}
+
 					return false;
 				}
 
@@ -193,6 +199,12 @@ namespace SyteVia.Common.FileDownloader
 			catch (Exception error)
 			{
 				RaiseDownloaderCompleted("", false, error, false, completionArgs);
+
+				if (block != null)
+				{
+					block.Set();
+				}
+
 				return false;
 			}
 
