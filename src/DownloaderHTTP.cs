@@ -268,7 +268,7 @@ namespace SyteVia.Common.FileDownloader
 								{
 									exceptionVariable = true;
 
-									string errorMessage = string.Format(Resources.FilePingFailedContent, URL, value);
+									string errorMessage = string.Format(Resources.FilePingFailedContent, value, URL);
 									throw new ArgumentException(errorMessage);
 								}
 							}

@@ -275,7 +275,7 @@ namespace SyteVia.Common.FileDownloader.Tests
 				Downloader page = Downloader.CreateDownloader(host.BaseUrl + "page.html");
 				page.PingCompleted += (sender, e) => pinged = e;
 				Assert.False(page.Ping((object)"state"));
-				Assert.IsType<ArgumentException>(pinged.Exception);
+				Assert.StartsWith("Ping file failed, unexpected content type (text/html)", Assert.IsType<ArgumentException>(pinged.Exception).Message);
 				Assert.Equal("state", pinged.State);
 			}
 		}
