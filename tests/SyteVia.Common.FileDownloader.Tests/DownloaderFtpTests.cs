@@ -91,6 +91,7 @@ namespace SyteVia.Common.FileDownloader.Tests
 	/// <summary>
 	/// The FTP jobs of the library, against vsftpd.
 	/// </summary>
+	[UnsupportedOSPlatform("windows")]
 	public class DownloaderFtpTests : IClassFixture<VsftpdServer>
 	{
 		private readonly VsftpdServer _server;
