@@ -180,7 +180,7 @@ namespace SyteVia.Common.FileDownloader
 						response.Close();
 
 						request = (HttpWebRequest)HttpWebRequest.Create(URL);
-						request.AddRange((int)beginPosition);
+						request.AddRange(beginPosition);
 
 						response = request.GetResponse() as HttpWebResponse;
 

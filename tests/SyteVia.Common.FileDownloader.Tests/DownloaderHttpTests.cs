@@ -17,6 +17,7 @@ namespace SyteVia.Common.FileDownloader.Tests
 	public class DownloaderHttpTests
 	{
 		private const string Binary = "application/octet-stream";
+		private const long LargePart = 2147483648L;
 
 		/// <summary>
 		/// Serves the file at /file.bin and /files/c%2B%2B.bin, a web page at /page.html, 404 else
@@ -178,7 +179,14 @@ namespace SyteVia.Common.FileDownloader.Tests
 			using (TestHost host = new TestHost(context =>
 				{
 					asked.Add(context.Request.Headers["Range"]);
-					TestHost.Serve(context, TestHost.FileBytes, Binary, ranges);
+					if (context.Request.Url.AbsolutePath == "/large.bin")
+					{
+						ServeLarge(context);
+					}
+					else
+					{
+						TestHost.Serve(context, TestHost.FileBytes, Binary, ranges);
+					}
 				}))
 			{
 				foreach (bool serveRanges in new[] { true, false })
@@ -204,7 +212,47 @@ namespace SyteVia.Common.FileDownloader.Tests
 					Assert.Equal(expected, File.ReadAllBytes(target));
 					Assert.Contains("bytes=4000-", asked);
 				}
+
+				// a part of over 2 GB, kept sparse on disk, is resumed from its own length
+				string large = Path.Combine(TestHost.NewFolder(), "large.bin");
+				using (FileStream part = File.Create(large))
+				{
+					part.SetLength(LargePart);
+				}
+				asked.Clear();
+
+				Downloader resumed = Downloader.CreateDownloader(host.BaseUrl + "large.bin", Path.GetDirectoryName(large));
+				resumed.Download();
+
+				Assert.Contains("bytes=2147483648-", asked);
+				using (FileStream whole = File.OpenRead(large))
+				{
+					byte[] tail = new byte[1000];
+					whole.Seek(LargePart, SeekOrigin.Begin);
+					Assert.Equal(1000, whole.Read(tail, 0, tail.Length));
+					Assert.Equal(TestHost.FileBytes.Take(1000), tail);
+				}
+				File.Delete(large);
 			}
+		}
+
+		/// <summary>
+		/// Gives the length of a file of LargePart and 1000 bytes, and its last 1000 bytes on any range
+		/// </summary>
+		private static void ServeLarge(HttpListenerContext context)
+		{
+			context.Response.ContentType = Binary;
+
+			if (context.Request.Headers["Range"] == null)
+			{
+				context.Response.ContentLength64 = LargePart + 1000;
+				return;
+			}
+
+			context.Response.StatusCode = 206;
+			context.Response.AddHeader("Content-Range", String.Format("bytes {0}-{1}/{2}", LargePart, LargePart + 999, LargePart + 1000));
+			context.Response.ContentLength64 = 1000;
+			context.Response.OutputStream.Write(TestHost.FileBytes, 0, 1000);
 		}
 
 		[Fact]
