@@ -1400,6 +1400,7 @@ protected bool RaisePingCompleted(bool canceled, Exception ex, bool result, obje
             {
                 //record if the ping originated after a re-try
                 args.Successful = (bool)retry.RetryFunctionReturnValue;
+                result = args.Successful;
             }
             catch (Exception)
             {

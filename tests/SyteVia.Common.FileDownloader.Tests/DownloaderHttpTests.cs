@@ -332,10 +332,11 @@ namespace SyteVia.Common.FileDownloader.Tests
 		public void Download_IsRetriedUpToMaxRetryCount()
 		{
 			int requests = 0;
+			int failures = 2;
 
 			using (TestHost host = new TestHost(context =>
 				{
-					if (Interlocked.Increment(ref requests) <= 2)
+					if (Interlocked.Increment(ref requests) <= failures)
 					{
 						context.Response.StatusCode = 500;
 					}
@@ -371,6 +372,15 @@ namespace SyteVia.Common.FileDownloader.Tests
 
 				Assert.IsType<WebException>(Assert.Single(completions).Exception);
 				Assert.Equal(1, requests);
+
+				// a ping that fails with HEAD, POST and GET, then reaches the file on its retry
+				requests = 0;
+				failures = 3;
+				Downloader ping = Downloader.CreateDownloader(host.BaseUrl + "file.bin");
+				ping.MaxRetryCount = 1;
+
+				Assert.True(ping.Ping());
+				Assert.Equal(4, requests);
 			}
 		}
 
