@@ -869,6 +869,9 @@ protected void DownloadFile(string filePath, long fileSize, long fileStreamStart
                         int currentSpeed = 0;
                         int progressPercentage = 0;
 
+                        //each download throttles from 0 percent
+                        _lastProgressPercentage = 0;
+
                         //set up a stop watch for calculations
                         DateTime startTime = DateTime.Now;
                         int bytesRead = 0;

@@ -453,6 +453,13 @@ namespace SyteVia.Common.FileDownloader.Tests
 					}
 				}
 				Assert.Equal(100, progress.Last());
+
+				// a second download on the same instance throttles from 0 percent again
+				progress.Clear();
+				File.Delete(Path.Combine(downloader.DownloadLocation, "file.bin"));
+				downloader.Download();
+
+				Assert.Contains(progress, p => p > 0 && p < 100);
 			}
 		}
 
