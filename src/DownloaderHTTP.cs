@@ -79,7 +79,7 @@ namespace SyteVia.Common.FileDownloader
 			GetArguments((object[])data, out block, out completionArgs);
 
 			HttpWebRequest request;
-			HttpWebResponse response;
+			HttpWebResponse response = null;
 			long contentLength;
 			string filename = null;
 			string targetFileName;
@@ -198,6 +198,12 @@ namespace SyteVia.Common.FileDownloader
 			}
 			catch (Exception error)
 			{
+				//a response that was not handed on is closed here
+				if (response != null)
+				{
+					response.Close();
+				}
+
 				RaiseDownloaderCompleted("", false, error, false, completionArgs);
 
 				if (block != null)
