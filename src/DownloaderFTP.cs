@@ -36,7 +36,7 @@ namespace SyteVia.Common.FileDownloader
 
 		private static FtpWebRequest GetFTPWebRequest(string url)
 		{
-			return (FtpWebRequest)HttpWebRequest.Create(url);
+			return (FtpWebRequest)WebRequest.Create(url);
 		}
 
 		private long GetContentLength()
