@@ -233,18 +233,18 @@ namespace SyteVia.Common.FileDownloader
 			object[] arguments = (object[])data;
 			AutoResetEvent block = (AutoResetEvent)arguments[0];
 			object completionArgs = arguments[1];
-			string[] values = null;
+			string[] excludeContentTypes = null;
 
 			if (arguments.Length > 2)
 			{
 				if (arguments[2] is string[])
 				{
-					values = (string[])arguments[2];
+					excludeContentTypes = (string[])arguments[2];
 				}
 			}
 
 			bool success = false;
-			bool exceptionVariable = false;
+			bool contentTypeRejected = false;
 			Exception exceptionRaised = null;
 
 			string[] requestVerbs = new[] { "HEAD", "POST", "GET" };
@@ -266,13 +266,13 @@ namespace SyteVia.Common.FileDownloader
 					using (HttpWebResponse response =
 						request.GetResponse() as HttpWebResponse)
 					{
-						if (values != null && values.Length > 0)
+						if (excludeContentTypes != null && excludeContentTypes.Length > 0)
 						{
-							foreach (string value in values)
+							foreach (string value in excludeContentTypes)
 							{
 								if (response.ContentType.Contains(value.Trim()))
 								{
-									exceptionVariable = true;
+									contentTypeRejected = true;
 
 									string errorMessage = string.Format(Resources.FilePingFailedContent, value, URL);
 									throw new ArgumentException(errorMessage);
@@ -293,7 +293,7 @@ namespace SyteVia.Common.FileDownloader
 					if (exceptionRaised == null)
 						exceptionRaised = e;
 					// A rejected content type is final, and the remaining verbs are not tried.
-					if (exceptionVariable)
+					if (contentTypeRejected)
 						break;
 				}
 			}
