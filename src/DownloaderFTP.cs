@@ -60,9 +60,9 @@ namespace SyteVia.Common.FileDownloader
 			}
 
 			// Arguments
-			AutoResetEvent block;
-			object completionArgs;
-			GetArguments((object[])data, out block, out completionArgs);
+			AutoResetEvent autoResetEvent;
+			object state;
+			GetArguments((object[])data, out autoResetEvent, out state);
 
 			long contentLength = -1L;
 
@@ -70,11 +70,11 @@ namespace SyteVia.Common.FileDownloader
 			{
 				if (base.Canceled)
 				{
-					RaiseDownloaderCompleted("", true, null, false, completionArgs);
+					RaiseDownloaderCompleted("", true, null, false, state);
 
-					if (block != null)
+					if (autoResetEvent != null)
 					{
-						block.Set();
+						autoResetEvent.Set();
 					}
 
 					return false;
@@ -134,23 +134,23 @@ namespace SyteVia.Common.FileDownloader
 					}
 				}
 
-				DownloadFile(targetFileName, contentLength, 0, response, completionArgs, false);
+				DownloadFile(targetFileName, contentLength, 0, response, state, false);
 			}
 			catch (Exception error)
 			{
-				RaiseDownloaderCompleted("", false, error, false, completionArgs);
+				RaiseDownloaderCompleted("", false, error, false, state);
 
-				if (block != null)
+				if (autoResetEvent != null)
 				{
-					block.Set();
+					autoResetEvent.Set();
 				}
 
 				return false;
 			}
 
-			if (block != null)
+			if (autoResetEvent != null)
 			{
-				block.Set();
+				autoResetEvent.Set();
 			}
 
 			return true;
@@ -161,8 +161,8 @@ namespace SyteVia.Common.FileDownloader
 			base.InitPing(data);
 
 			// Arguments
-			AutoResetEvent block = (AutoResetEvent)((object[])data)[0];
-			object completionArgs = ((object[])data)[1];
+			AutoResetEvent autoResetEvent = (AutoResetEvent)((object[])data)[0];
+			object state = ((object[])data)[1];
 			bool success = false;
 
 			try
@@ -170,7 +170,7 @@ namespace SyteVia.Common.FileDownloader
 				if (base.Canceled)
 				{
 					return RaisePingCompleted(true, null, false,
-						completionArgs);
+						state);
 				}
 
 				FtpWebRequest request = GetFTPWebRequest();
@@ -195,12 +195,12 @@ namespace SyteVia.Common.FileDownloader
 			}
 			catch (Exception error)
 			{
-				success = RaisePingCompleted(false, error, false, completionArgs);
+				success = RaisePingCompleted(false, error, false, state);
 			}
 
-			if (block != null)
+			if (autoResetEvent != null)
 			{
-				block.Set();
+				autoResetEvent.Set();
 			}
 
 			return success;

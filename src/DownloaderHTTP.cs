@@ -74,9 +74,9 @@ namespace SyteVia.Common.FileDownloader
 			}
 
 			// Arguments
-			AutoResetEvent block;
-			object completionArgs;
-			GetArguments((object[])data, out block, out completionArgs);
+			AutoResetEvent autoResetEvent;
+			object state;
+			GetArguments((object[])data, out autoResetEvent, out state);
 
 			HttpWebRequest request;
 			HttpWebResponse response = null;
@@ -89,11 +89,11 @@ namespace SyteVia.Common.FileDownloader
 			{
 				if (base.Canceled)
 				{
-					RaiseDownloaderCompleted("", true, null, false, completionArgs);
+					RaiseDownloaderCompleted("", true, null, false, state);
 
-					if (block != null)
+					if (autoResetEvent != null)
 					{
-						block.Set();
+						autoResetEvent.Set();
 					}
 
 					return false;
@@ -194,7 +194,7 @@ namespace SyteVia.Common.FileDownloader
 				}
 
 				DownloadFile(Path.Combine(this.DownloadLocation, filename),
-					contentLength, beginPosition, response, completionArgs, true);
+					contentLength, beginPosition, response, state, true);
 			}
 			catch (Exception error)
 			{
@@ -204,19 +204,19 @@ namespace SyteVia.Common.FileDownloader
 					response.Close();
 				}
 
-				RaiseDownloaderCompleted("", false, error, false, completionArgs);
+				RaiseDownloaderCompleted("", false, error, false, state);
 
-				if (block != null)
+				if (autoResetEvent != null)
 				{
-					block.Set();
+					autoResetEvent.Set();
 				}
 
 				return false;
 			}
 
-			if (block != null)
+			if (autoResetEvent != null)
 			{
-				block.Set();
+				autoResetEvent.Set();
 			}
 
 			return true;
@@ -231,8 +231,8 @@ namespace SyteVia.Common.FileDownloader
 
 			// Arguments
 			object[] arguments = (object[])data;
-			AutoResetEvent block = (AutoResetEvent)arguments[0];
-			object completionArgs = arguments[1];
+			AutoResetEvent autoResetEvent = (AutoResetEvent)arguments[0];
+			object state = arguments[1];
 			string[] excludeContentTypes = null;
 
 			if (arguments.Length > 2)
@@ -256,7 +256,7 @@ namespace SyteVia.Common.FileDownloader
 				{
 					if (base.Canceled)
 					{
-						return RaisePingCompleted(true, null, false, completionArgs);
+						return RaisePingCompleted(true, null, false, state);
 					}
 
 					HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(URL);
@@ -300,12 +300,12 @@ namespace SyteVia.Common.FileDownloader
 
 			if (exceptionRaised != null)
 			{
-				success = RaisePingCompleted(false, exceptionRaised, false, completionArgs);
+				success = RaisePingCompleted(false, exceptionRaised, false, state);
 			}
 
-			if (block != null)
+			if (autoResetEvent != null)
 			{
-				block.Set();
+				autoResetEvent.Set();
 			}
 
 			return success;
