@@ -115,10 +115,10 @@ namespace SyteVia.Common.FileDownloader
 					contentLength = response.ContentLength;
 				}
 
-				string tempFileName = URL.ToString().Replace('"', ' ');
+				string urlString = URL.ToString().Replace('"', ' ');
 
 				string filename = IOUtility.CleanInvalidFileName(
-					Path.GetFileName(tempFileName));
+					Path.GetFileName(urlString));
 
 				string targetFileName = Path.Combine(DownloadLocation, filename);
 
