@@ -23,18 +23,18 @@ namespace SyteVia.Common.FileDownloader
 		{ }
 
 		public DownloaderHTTP(Uri url, string downloadLocation)
-			: base(url, @downloadLocation)
+			: base(url, downloadLocation)
 		{ }
 
 		public DownloaderHTTP(Uri url, string downloadLocation, DownloaderConfig config)
-			: base(url, @downloadLocation, config)
+			: base(url, downloadLocation, config)
 		{ }
 
 		public DownloaderHTTP(Uri url, string downloadLocation, System.Globalization.CultureInfo culture)
-			: base(url, @downloadLocation, culture) 
+			: base(url, downloadLocation, culture) 
 		{ }
 
-		#endregion Constructors;
+		#endregion
 
 		/// <summary>
 		/// Returns an empty string when there is no content-disposition header. Throws when the
@@ -193,7 +193,7 @@ namespace SyteVia.Common.FileDownloader
 					}
 				}
 
-				DownloadFile(Path.Combine(this.DownloadLocation, filename),
+				DownloadFile(targetFileName,
 					contentLength, beginPosition, response, state, true);
 			}
 			catch (Exception error)
