@@ -800,9 +800,6 @@ protected void DownloadFile(string filePath, long fileSize, long fileStreamStart
     //ensure that only one  thread at a time use this method (WebRequest thread issue)
     lock (SyncLock)
     {
-        //number of delays done by throttle
-        long throttleCounter = 0;
-
         //get the stream from the web response
         using (System.IO.Stream responseStream = webResponse.GetResponseStream())
         {
@@ -1004,8 +1001,6 @@ protected void DownloadFile(string filePath, long fileSize, long fileStreamStart
                             {
                                 Thread.Sleep(DownloadDelay);
                             }
-
-                            throttleCounter++;
                         }
                         while (bytesRead != 0);
                     }
