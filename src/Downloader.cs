@@ -784,7 +784,7 @@ protected void OnPingCompleted(object sender, DownloaderCompletedEventArgs e)
 /// <param name="allowPartialDownload">If true, an unfinished download is kept so it can be resumed later</param>
 protected void DownloadFile(string filePath, long fileSize, long fileStreamStart, WebResponse webResponse, object state, bool allowPartialDownload)
 {
-    FileInfo fiTemp;
+    FileInfo fiPartial;
     string tempDownloadPath = string.Empty;
     string tempDownloadName = string.Empty;
     string tempDownloadPathName = string.Empty;
@@ -816,18 +816,18 @@ protected void DownloadFile(string filePath, long fileSize, long fileStreamStart
                 //this is a partial download, make sure the downloaded bytes are same size
                 //as what has been stored on the user's drive
 
-                //get info on the temp file
-                fiTemp = new FileInfo(filePath);
+                //get info on the partial file
+                fiPartial = new FileInfo(filePath);
 
-                if (fiTemp.Exists)
+                if (fiPartial.Exists)
                 {
-                    //does the temp file size agree with the stream start?
-                    if (fiTemp.Length != fileStreamStart)
+                    //does the partial file size agree with the stream start?
+                    if (fiPartial.Length != fileStreamStart)
                     {
                         throw new InvalidOperationException(
                             string.Format(
                                 Properties.Resources.PartialDownloadFailedSize,
-                                fiTemp.Name));
+                                fiPartial.Name));
                     }
                 }
                 else
@@ -835,7 +835,7 @@ protected void DownloadFile(string filePath, long fileSize, long fileStreamStart
                     throw new InvalidOperationException(
                         string.Format(
                             Properties.Resources.PartialDownloadFailedMissing,
-                            fiTemp.Name));
+                            fiPartial.Name));
                 }
             }
 
