@@ -586,7 +586,7 @@ public bool Ping()
 /// <returns>True if the URL was reached</returns>
 public bool Ping(string excludeContentTypes)
 {
-    return Ping((object)null, excludeContentTypes);
+    return Ping(null, excludeContentTypes);
 }
 /// <summary>
 /// Tests the connection to the URL without actually grabbing the file
